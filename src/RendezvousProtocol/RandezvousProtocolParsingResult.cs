@@ -4,8 +4,6 @@ using NorroRel.TRAMP.Logger;
 using NorroRel.TRAMP.Negotiation;
 using NorroRel.TRAMP.SIP;
 using NorroRel.TRAMP.Transport;
-using NorroRel.TRAMP.IntegrityAndConfidentialityProtocol;
-using NorroRel.TRAMP.Library;
 
 namespace NorroRel.TRAMP.RendezvousProtocol
 {

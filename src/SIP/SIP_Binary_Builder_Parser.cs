@@ -4,8 +4,6 @@ using NorroRel.TRAMP.Logger;
 // Negotiation algorithm support
 using NorroRel.TRAMP.RendezvousProtocol;
 using NorroRel.TRAMP.Negotiation;
-using NorroRel.TRAMP.IntegrityAndConfidentialityProtocol;
-using NorroRel.TRAMP.Library;
 
 namespace NorroRel.TRAMP.SIP
 {
