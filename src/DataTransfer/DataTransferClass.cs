@@ -256,7 +256,7 @@ namespace NorroRel.TRAMP.DataTransfer
             string sdpPayload = new UTF8Encoding().GetString(state.content);
 
             // Parse it into lines.
-            string[] lines = sdpPayload.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+            string[] lines = sdpPayload.Split(new string[] { "\r\n" }, StringSplitOptions.None);
 
             // Parse lines.
             Log.WriteLog("NorroRel.TRAMP.DataTransfer.CreateRemotePartOfDataTransferSession(): Parsing received SDP document.");

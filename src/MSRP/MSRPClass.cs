@@ -473,7 +473,7 @@ namespace NorroRel.TRAMP.MSRP
             strb.Append(new UTF8Encoding().GetString(buffer));
             Log.WriteDebug("NorroRel.TRAMP.MSRP.ProcessMSRPHeader(): Received the following header: " + Environment.NewLine + Environment.NewLine + strb.ToString());
 
-            string[] headerFields = strb.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+            string[] headerFields = strb.ToString().Split(new string[] { "\r\n" }, StringSplitOptions.None);
 
             // Return the position within the memory stream
             currentmStream.Position = currentPosition;

@@ -187,7 +187,7 @@ namespace NorroRel.TRAMP.SIP
             Log.WriteDebug("NorroRel.TRAMP.SIP.SIPParse(): Read '" + result + "' B from memory stream and into the StringBuilder.");
             sb.Append(new UTF8Encoding().GetString(bytesRead));
             string payload = sb.ToString();
-            string[] headerFields = payload.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+            string[] headerFields = payload.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             currentmStream.Position = originalPosition;
 
             if (headerFields[0].StartsWith("SIP"))
