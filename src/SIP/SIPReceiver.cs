@@ -457,7 +457,7 @@ namespace NorroRel.TRAMP.SIP
             if (transactionID.Equals(sipPayloadState.transaction.transactionID, StringComparison.Ordinal))
             {
                 Log.WriteDebug("NorroRel.TRAMP.SIP.SIPParse404Response(): Received transactionID matches the current transactionID: '" + transactionID + " == " + sipPayloadState.transaction.transactionID + "'.");
-                sipPayloadState.rType = SIPPayloadState.receivedResponseType.BADREQUEST;
+                sipPayloadState.rType = SIPPayloadState.receivedResponseType.NOTFOUND;
                 Log.WriteDebug("NorroRel.TRAMP.SIP.SIPParse404Response(): Marked the received response as '404 Not Found'.");
             }
             else
