@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 using NorroRel.TRAMP.Logger;
+using NorroRel.TRAMP.Negotiation;
 using NorroRel.TRAMP.negotiation_and_data_transfer_module;
 using Xunit;
 
@@ -65,11 +66,45 @@ namespace NorroRel.TRAMP.Tests
         }
 
         /// <summary>
+        /// A logger writing to c:\temp\name, and to the RichTextBox when one is given.
+        /// </summary>
+        public static LoggerClass Logger(string name, RichTextBox textBox = null, bool writeToLog = true, bool writeToDebug = false)
+        {
+            LoggerClass Log = new LoggerClass(name, @"c:\temp", textBox);
+            Log.WriteToGUI = textBox != null;
+            Log.WriteToLog = writeToLog;
+            Log.WriteToDebug = writeToDebug;
+            Log.OpenLogFile();
+            return Log;
+        }
+
+        public static string LogFile(string name)
+        {
+            return File.ReadAllText(TempPath(name));
+        }
+
+        /// <summary>
         /// A listener only takes one connection, so a requester may only start once it listens.
         /// </summary>
         public static void WaitUntilListening(int port)
         {
             Assert.True(Eventually(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endPoint => endPoint.Port == port)));
+        }
+
+        /// <summary>
+        /// Starts a negotiation listener on 127.0.0.1 and waits until it listens; negotiated gets
+        /// what Negotiate returned.
+        /// </summary>
+        public static Side Listener(LoggerClass Log, int port, Action<bool> negotiated = null)
+        {
+            Side listener = new Side(() =>
+            {
+                bool source = new NegotiationClass(Log, "127.0.0.1", ActionType.BIND, IPAddress.Loopback, port).Negotiate();
+                if (negotiated != null)
+                    negotiated(source);
+            });
+            WaitUntilListening(port);
+            return listener;
         }
 
         /// <summary>
@@ -157,11 +192,7 @@ namespace NorroRel.TRAMP.Tests
         /// </summary>
         public LoggerClass Logger(string name, bool writeToLog = true, bool writeToDebug = false)
         {
-            LoggerClass Log = new LoggerClass(name, @"c:\temp", Control<RichTextBox>("richTextBoxLog"));
-            Log.WriteToLog = writeToLog;
-            Log.WriteToDebug = writeToDebug;
-            Log.OpenLogFile();
-            return Log;
+            return Harness.Logger(name, Control<RichTextBox>("richTextBoxLog"), writeToLog, writeToDebug);
         }
 
         public void Dispose()
