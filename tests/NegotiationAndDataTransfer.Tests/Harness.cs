@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -81,6 +82,30 @@ namespace NorroRel.TRAMP.Tests
         public static string LogFile(string name)
         {
             return File.ReadAllText(TempPath(name));
+        }
+
+        /// <summary>
+        /// Reads text from a test's own peer socket until it ends with the given text.
+        /// </summary>
+        public static string ReadUntil(Stream stream, string end)
+        {
+            stream.ReadTimeout = 30000;
+            StringBuilder text = new StringBuilder();
+            while (!text.ToString().EndsWith(end, StringComparison.Ordinal))
+            {
+                int b = stream.ReadByte();
+                if (b < 0)
+                    break;
+                text.Append((char)b);
+            }
+            return text.ToString();
+        }
+
+        public static void Write(Stream stream, string text)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
+            stream.Flush();
         }
 
         /// <summary>
