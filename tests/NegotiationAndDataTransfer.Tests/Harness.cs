@@ -67,11 +67,13 @@ namespace NorroRel.TRAMP.Tests
         }
 
         /// <summary>
-        /// A logger writing to c:\temp\name, and to the RichTextBox when one is given.
+        /// A logger writing to c:\temp\name, and to the RichTextBox when one is given. Its folder
+        /// names the current one in full, so that a thread still logging after its test ends does
+        /// not write into the next test's folder.
         /// </summary>
         public static LoggerClass Logger(string name, RichTextBox textBox = null, bool writeToLog = true, bool writeToDebug = false)
         {
-            LoggerClass Log = new LoggerClass(name, @"c:\temp", textBox);
+            LoggerClass Log = new LoggerClass(name, Environment.CurrentDirectory + "/" + @"c:\temp", textBox);
             Log.WriteToGUI = textBox != null;
             Log.WriteToLog = writeToLog;
             Log.WriteToDebug = writeToDebug;

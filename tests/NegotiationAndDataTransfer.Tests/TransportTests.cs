@@ -24,7 +24,6 @@ namespace NorroRel.TRAMP.Tests
             using (TcpClient client = peer.AcceptTcpClient())
             {
                 Assert.True(connection.SendSync(message));
-                byte[] received = new byte[message.Length];
                 BinaryReader reader = new BinaryReader(client.GetStream());
                 Assert.Equal(message, reader.ReadBytes(message.Length));
             }

@@ -25,6 +25,9 @@ namespace NorroRel.TRAMP.Tests
                 });
 
                 Assert.True(Harness.Eventually(() => window.LogText().Contains("NorroRel.TRAMP.Transport.ConnectSync(): An error occured while connecting to remote host")), window.LogText());
+                // The window's logger writes into the current folder: let its thread end with the
+                // release of the socket before the next test changes the folder.
+                Harness.Eventually(() => window.LogText().Contains("NorroRel.TRAMP.Transport.ReleaseResources(): An error occured while shutting down"));
             }
         }
     }
