@@ -112,10 +112,11 @@ namespace NorroRel.TRAMP.Tests
 
         /// <summary>
         /// A listener only takes one connection, so a requester may only start once it listens.
+        /// Mono's GetActiveTcpListeners also lists the port's connections in TIME_WAIT.
         /// </summary>
         public static void WaitUntilListening(int port)
         {
-            Assert.True(Eventually(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endPoint => endPoint.Port == port)));
+            Assert.True(Eventually(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(connection => connection.LocalEndPoint.Port == port && connection.State == TcpState.Listen)));
         }
 
         /// <summary>
