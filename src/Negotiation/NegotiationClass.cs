@@ -296,6 +296,13 @@ namespace NorroRel.TRAMP.Negotiation
                 readerSettings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ReportValidationWarnings;
                 Log.WriteLog("NorroRel.TRAMP.Negotiation.ValidateResourceVaraiblePresentationSystemInstanceFromFile(): Validating resource variable instance from file.");
                 validatingReader = XmlReader.Create(file, readerSettings);
+                using (validatingReader)
+                {
+                    // Schema errors surface only while the document is read.
+                    while (validatingReader.Read())
+                    {
+                    }
+                }
             }
             catch (System.Xml.Schema.XmlSchemaValidationException validateResourceVaraiblePresentationSystemInstanceFromFile)
             {
@@ -325,9 +332,8 @@ namespace NorroRel.TRAMP.Negotiation
                 readerSettings.Schemas.Add(null, schemaFile);
                 readerSettings.ValidationType = ValidationType.Schema;
                 readerSettings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ReportValidationWarnings;
-                readerSettings.DtdProcessing = DtdProcessing.Parse;
-                // With no resolver, nothing referenced outside the stream is fetched while an
-                // inline DTD is parsed.
+                // A payload with a DTD fails the validation, so no entity it declares is expanded.
+                readerSettings.DtdProcessing = DtdProcessing.Prohibit;
                 readerSettings.XmlResolver = null;
                 Log.WriteLog("NorroRel.TRAMP.Negotiation.ValidateResourceVaraiblePresentationSystemInstanceFromStream(): Validating resource variable instance from stream.");
 
@@ -575,6 +581,7 @@ namespace NorroRel.TRAMP.Negotiation
                 Log.WriteDebug("NorroRel.TRAMP.Negotiation.RunNegotiationAlgorithm(): Found total of '" + resourceVariableLocNodeList.Count + "' resource variable nodes in local XML file.");
                 foreach (XmlNode resourceVariableRcvNode in resourceVariableRcvNodeList)
                 {                    
+                    resourceVariableOuterMatch = false;
                     // Extracting the current variable resource name.
                     string rcvResVarName = resourceVariableRcvNode.SelectSingleNode("name").InnerText;
 
@@ -605,6 +612,7 @@ namespace NorroRel.TRAMP.Negotiation
                             // Looping over all the resources in the 'resourceVariable' tag.
                             foreach (XmlNode rcvResourceNode in rcvResourceNodeList)
                             {                                                                
+                                resourceOuterMatch = false;
                                 string rcvResourceName = rcvResourceNode.SelectSingleNode(@"pn").InnerText;
 
                                 // Looping over all resource variables in the LOC-XML document.

@@ -17,7 +17,6 @@ namespace NorroRel.TRAMP.Tests
         [Theory]
         [InlineData("<appName>TestApplication</appName>", "<appName>OtherApplication</appName>", "SIP/2.0 404 NOT FOUND", "due to non-existant resources", "because wanted application is not found")]
         [InlineData("<value>2048</value>", "<value>256</value>", "SIP/2.0 488 NOT ACCEPTABLE HERE", "due to insufficient resources", "due to insufficient resources")]
-        [InlineData("<unit>MB</unit>", "", "SIP/2.0 400 BAD REQUEST", "due to bad request", "due to malformed request")]
         public void RefusedRequestAbortsBothSidesAfterTheAck(string requestPart, string replacement, string statusLine, string requesterReason, string listenerReason)
         {
             Harness.EnterFreshFolder();
@@ -34,6 +33,60 @@ namespace NorroRel.TRAMP.Tests
             Assert.Contains("Received the following content: \r\n\r\n" + statusLine, requesterLog);
             Assert.Contains("NorroRel.TRAMP.Negotiation.AckResponseToNegotiationRequest(): Acknowledged negative negotiation response " + requesterReason, requesterLog);
             Assert.Contains("NorroRel.TRAMP.Negotiation.ReceiveAckOnResponseToNegotiationRequest(): Received ack on negative response " + listenerReason, Harness.LogFile("listener.log"));
+        }
+
+        /// <summary>
+        /// Each side validates its own file against the schema before it uses it, and stops there
+        /// when the file fails.
+        /// </summary>
+        [Theory]
+        [InlineData("local_resources.xml", "requester.log")]
+        [InlineData("application_resource_needs.xml", "listener.log")]
+        public void LocalFileThatFailsTheSchemaAbortsTheNegotiation(string file, string abortingLog)
+        {
+            Harness.EnterFreshFolder();
+            File.WriteAllText(Harness.TempPath(file), File.ReadAllText(Harness.TempPath(file)).Replace("<unit>MB</unit>", ""));
+            int port = Harness.FreePort();
+
+            Side listener = Harness.Listener(Harness.Logger("listener.log"), port);
+            Side requester = new Side(() => new NegotiationClass(Harness.Logger("requester.log"), "127.0.0.1", ActionType.CONNECT, IPAddress.Loopback, port).Negotiate());
+
+            Assert.False(requester.Finished());
+            Assert.False(listener.Finished());
+            Assert.Contains("ValidateResourceVaraiblePresentationSystemInstanceFromFile(): An error occured while validating resource variable instance file.", Harness.LogFile(abortingLog));
+        }
+
+        [Fact]
+        public void RequestThatFailsTheSchemaIsAnsweredWithBadRequest()
+        {
+            Harness.EnterFreshFolder();
+            int port = Harness.FreePort();
+            Side listener = Harness.Listener(Harness.Logger("listener.log"), port);
+
+            SIPPayloadState response = Request(port, Document("pull", Resource("true", "2048 MB", "eq").Replace("<unit>MB</unit>", "")));
+
+            Assert.Equal(SIPPayloadState.receivedResponseType.BADREQUEST, response.rType);
+            Assert.False(listener.Finished());
+            Assert.Contains("NorroRel.TRAMP.Negotiation.ReceiveAckOnResponseToNegotiationRequest(): Received ack on negative response due to malformed request", Harness.LogFile("listener.log"));
+        }
+
+        /// <summary>
+        /// The shipped application needs memory (size) and processor (cores); an offer that
+        /// matches the memory but lacks a later variable or resource is refused.
+        /// </summary>
+        [Theory]
+        [InlineData("")]
+        [InlineData("<resourceVariable><name>processor</name><resource><pn>threads</pn><required>true</required><value>2</value><unit>cores</unit><co>eq</co></resource></resourceVariable>")]
+        public void OfferLackingALaterNeedIsRefused(string processor)
+        {
+            Harness.EnterFreshFolder();
+            int port = Harness.FreePort();
+            Side listener = Harness.Listener(Harness.Logger("listener.log"), port);
+
+            SIPPayloadState response = Request(port, Document("pull", Resource("true", "2048 MB", "eq")).Replace("</resourceVariables>", processor + "</resourceVariables>"));
+
+            Assert.Equal(SIPPayloadState.receivedResponseType.NOTACCEPTABLEHERE, response.rType);
+            Assert.False(listener.Finished());
         }
 
         [Fact]
