@@ -70,7 +70,7 @@ namespace NorroRel.TRAMP.DataTransfer
                 InitializeRandezvousPayload(selectedLocalIPAddress);
 
                 // Starting the rendezvous stopwatch.
-                rendezvousSw.Start();
+                rendezvousSw.Restart();
 
                 SendRendezvousRequest(ipAddress, selectedLocalIPAddress);
                 ReceiveResposeAfterRendezvousRequest();
@@ -85,7 +85,7 @@ namespace NorroRel.TRAMP.DataTransfer
                 rendezvousSw.Stop();
 
                 // Starting the data transfer stopwatch.
-                dataTransferSw.Start();
+                dataTransferSw.Restart();
 
                 SendData();
 
@@ -119,6 +119,9 @@ namespace NorroRel.TRAMP.DataTransfer
             else
             {
                 CreateLocalPartOfDataTransferSession(selectedLocalIPAddress);
+                // Cleared before the listening thread starts, so that only this transfer's
+                // connection can signal it.
+                syncNegotiationAndDataTransfer.Reset();
                 // Listening starts on a separate thread before the request is read. The sender may
                 // connect as soon as it gets the positive response, and this side is then still
                 // blocked in ReceiveAckOnResponseToRendezvousRequest.

@@ -172,7 +172,7 @@ namespace NorroRel.TRAMP.MSRP
                     Log.WriteDebug("NorroRel.TRAMP.MSRP.SendMSRPRequestSEND(): Found application file: '" + c_application_data_file + "'.");
                     using (var fileStreamToBeSent = new FileStream(c_application_data_file, FileMode.Open, FileAccess.Read))
                     {
-                        msrpSw.Start();
+                        msrpSw.Restart();
 
                         int payloadLength = (int)fileStreamToBeSent.Length;
                         Log.WriteDebug("NorroRel.TRAMP.MSRP.SendMSRPRequestSEND(): Payload length is: '" + payloadLength + "'.");
