@@ -120,8 +120,9 @@ namespace NorroRel.TRAMP.DataTransfer
             {
                 CreateLocalPartOfDataTransferSession(selectedLocalIPAddress);
                 // Cleared before the listening thread starts, so that only this transfer's
-                // connection can signal it.
+                // listening socket and connection can signal them.
                 syncNegotiationAndDataTransfer.Reset();
+                msrp.tcpConn.listening.Reset();
                 // Listening starts on a separate thread before the request is read. The sender may
                 // connect as soon as it gets the positive response, and this side is then still
                 // blocked in ReceiveAckOnResponseToRendezvousRequest.
@@ -133,6 +134,12 @@ namespace NorroRel.TRAMP.DataTransfer
                 // Built only after the remote part is parsed, which sets result. It uses the local
                 // URI computed by CreateLocalPartOfDataTransferSession above.
                 InitializeRandezvousPayload(selectedLocalIPAddress);
+
+                // The sender connects as soon as it has the positive response, so the listening
+                // thread must listen by then, unless it has aborted.
+                while (!msrp.tcpConn.listening.WaitOne(10) && !msrp.aborted)
+                {
+                }
 
                 SendResponseToRendezvousRequest();
                 ReceiveAckOnResponseToRendezvousRequest();

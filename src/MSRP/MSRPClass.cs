@@ -22,7 +22,7 @@ namespace NorroRel.TRAMP.MSRP
         private const string c_received_application_extension = ".pdf";
 
         private LoggerClass Log;
-        private TCPConnection tcpConn;
+        public TCPConnection tcpConn;
         private MSRPSession msrpSession;
 
         private bool sendREPORTAsyncBoolean = true;

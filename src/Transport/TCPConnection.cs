@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using NorroRel.TRAMP.Logger;
 using System.Net;
 using System.IO;
+using System.Threading;
 
 namespace NorroRel.TRAMP.Transport {
 #region TCP Connection class
@@ -24,6 +25,10 @@ namespace NorroRel.TRAMP.Transport {
         public LoggerClass Log;
         public Socket listeningSocket;
         public Socket currentSocket;
+        /// <summary>
+        /// Set once the listening socket listens, so that a peer may connect.
+        /// </summary>
+        public ManualResetEvent listening = new ManualResetEvent(false);
     #endregion
 
     #region Class constructors and private functions
@@ -174,6 +179,7 @@ namespace NorroRel.TRAMP.Transport {
                 // The backlog only limits pending connections; this method accepts only the first
                 // of them.
                 listeningSocket.Listen(c_number_of_connections_to_accept);
+                listening.Set();
                 listeningSocket.NoDelay = true;
                 Log.WriteLog("NorroRel.TRAMP.Transport.BindAndListenSync(): Listening for TCP connections on local IPEndpoint '" + ipAddress + ":" + localPort + "'.");
                 // This blocks until one peer connects; that accepted socket becomes the current

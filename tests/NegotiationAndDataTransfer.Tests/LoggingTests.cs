@@ -15,11 +15,7 @@ namespace NorroRel.TRAMP.Tests
             Harness.EnterFreshFolder();
             using (Window window = new Window())
             {
-                // Both sides run in this one process, so the sender's code is already compiled when
-                // it sets up the data transfer, and with logging off it can connect to the MSRP
-                // port before the receiver's listening thread has bound it. The receiver therefore
-                // logs to its file alone, while the sender's duration lines also pass the window.
-                Side[] sides = Harness.Pull(window, window.Logger("listener.log", writeToLog: false), Harness.Logger("requester.log", writeToLog: false));
+                Side[] sides = Harness.Pull(window, window.Logger("listener.log", writeToLog: false), window.Logger("requester.log", writeToLog: false));
                 Assert.True(sides[0].Finished());
                 Assert.True(sides[1].Finished());
             }
