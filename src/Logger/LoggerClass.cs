@@ -84,9 +84,9 @@ namespace NorroRel.TRAMP.Logger
 			}
 			set
 			{
-				// Setting this does not change LogFileFolderName, so OpenLogFile still creates the
-				// old folder when the new file is missing.
+				// The folder follows the file, so OpenLogFile creates the new file's folder.
 				LogFilePath = value;
+				LogFileFolderName = Path.GetDirectoryName(value);
 			}
 		}
 
@@ -233,15 +233,19 @@ namespace NorroRel.TRAMP.Logger
 			if (textBox.InvokeRequired)
 			{
 				AsyncGUIUpdate d = new AsyncGUIUpdate(WriteGUI);
-				// Invoke blocks until the UI thread has appended the line, so the caller's
-				// logWriteLock stays held for that whole time.
-				textBox.Invoke(d, new object[] { sLogLine, eType });
+				// BeginInvoke does not wait for the UI thread, which may itself be waiting for
+				// logWriteLock. The lines still reach the window in the order they were written.
+				textBox.BeginInvoke(d, new object[] { sLogLine, eType });
 			}
 			else
 			{
 				switch (eType)
 				{
 					case GUIEventType.COMMON:
+						// A plain line takes the box's own colours, not those of the line before.
+						textBox.SelectionStart = textBox.Text.Length;
+						textBox.SelectionBackColor = textBox.BackColor;
+						textBox.SelectionColor = textBox.ForeColor;
 						textBox.AppendText(sLogLine);
 						break;
 					case GUIEventType.WARNING:

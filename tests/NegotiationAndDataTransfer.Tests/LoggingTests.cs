@@ -1,6 +1,10 @@
 using System;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
 
 using NorroRel.TRAMP.Logger;
 using Xunit;
@@ -57,6 +61,62 @@ namespace NorroRel.TRAMP.Tests
                 Assert.Contains("NorroRel.TRAMP.Tests.Log(): a log line", shown);
                 Assert.Contains("NorroRel.TRAMP.Tests.Log(): a debug line", shown);
             }
+        }
+
+        [Fact]
+        public void PlainLineAfterAWarningKeepsTheBoxsColours()
+        {
+            Harness.EnterFreshFolder();
+            using (Window window = new Window())
+            {
+                RichTextBox box = window.Control<RichTextBox>("richTextBoxLog");
+                LoggerClass Log = window.Logger("both.log");
+                Color[] colours = window.OnUi(() =>
+                {
+                    Log.WriteLogWarning("NorroRel.TRAMP.Tests.Log(): a warning line");
+                    Log.WriteLog("NorroRel.TRAMP.Tests.Log(): a plain line");
+                    box.Select(box.Text.IndexOf("a plain line"), "a plain line".Length);
+                    return new[] { box.SelectionColor, box.SelectionBackColor, box.ForeColor, box.BackColor };
+                });
+                Assert.Equal(colours[2], colours[0]);
+                Assert.Equal(colours[3], colours[1]);
+            }
+        }
+
+        /// <summary>
+        /// A thread logs while the window's own thread is busy, and the window's thread then logs
+        /// through the same logger.
+        /// </summary>
+        [Fact]
+        public void ThreadLoggingWhileTheWindowLogsTooDoesNotDeadlock()
+        {
+            Harness.EnterFreshFolder();
+            Window window = new Window();
+            LoggerClass Log = window.Logger("both.log");
+            window.Form.BeginInvoke(new Action(() =>
+            {
+                Thread.Sleep(500);
+                Log.WriteLog("NorroRel.TRAMP.Tests.Log(): a window line");
+            }));
+            Side thread = new Side(() => Log.WriteLog("NorroRel.TRAMP.Tests.Log(): a thread line"));
+
+            // Left undisposed when it fails, since its thread then waits forever.
+            Assert.True(thread.Finished(10));
+            Assert.True(Harness.Eventually(() => window.LogText().Contains("a window line")));
+            window.Dispose();
+        }
+
+        [Fact]
+        public void LogFileMovedToANewFolderIsOpenedThere()
+        {
+            Harness.EnterFreshFolder();
+            LoggerClass Log = Harness.Logger("first.log");
+            string file = Path.Combine(Environment.CurrentDirectory, "logs", "second.log");
+            Log.LoggFilePath = file;
+
+            // A failure to open shows a message box, which waits for a click.
+            Assert.True(new Side(Log.OpenLogFile).Finished(10));
+            Assert.Contains("Opening Log", File.ReadAllText(file));
         }
     }
 }
