@@ -13,6 +13,7 @@ namespace NorroRel.TRAMP.SIP
         TCPConnection tcpConn;
         public SIPPayloadState sipPayloadState;
         MemoryStream currentmStream;
+        int messageEnd; //where the message being parsed ends in currentmStream
         public SIPReceiver(NorroRel.TRAMP.Logger.LoggerClass Log, TCPConnection tcpConn)
         {
             this.Log = Log;
@@ -37,9 +38,13 @@ namespace NorroRel.TRAMP.SIP
         /// </summary>
         public void SIPReceiveSync(Boolean doPreparse)
         {
-            int firstByteposition = 0;
+            int firstByteposition = -1;
 
-            do
+            //what followed the last message in the same read may hold this one whole already
+            if (doPreparse && currentmStream.Length > 0)
+                firstByteposition = SIPPreParser(currentmStream);
+
+            while (firstByteposition < 0) //if -1 then the double NewLine has not been found
             {
 
                 MemoryStream receivedMStream = new MemoryStream();
@@ -80,8 +85,7 @@ namespace NorroRel.TRAMP.SIP
                     Abort();
                 }
 
-            } 
-            while (firstByteposition <0); //if -1 then the double NewLine has not been found
+            }
             SIPParse(currentmStream, firstByteposition);
         }
 
@@ -201,8 +205,12 @@ namespace NorroRel.TRAMP.SIP
                 SIPParseRequest(currentmStream, payloadPosition, headerFields);                    
             }
 
-            //discard the content of the current mstream
+            //discard the parsed message, keeping what followed it in the same read
+            byte[] rest = new byte[currentmStream.Length - messageEnd];
+            currentmStream.Seek(messageEnd, SeekOrigin.Begin);
+            currentmStream.Read(rest, 0, rest.Length);
             currentmStream.SetLength(0);
+            currentmStream.Write(rest, 0, rest.Length);
         }
 
 
@@ -251,6 +259,7 @@ namespace NorroRel.TRAMP.SIP
                 Log.WriteDebug("NorroRel.TRAMP.SIP.SIPParseResponse(): Content-Length is 0, no need to check for more data on the connection.");
 
             //now we have an entire SIP response and Content-length value
+            messageEnd = payloadPosition + contentLength;
             
             if(headerFields[0].StartsWith("SIP/2.0 200"))
                 SIPParse200Response(currentmStream, payloadPosition, headerFields, contentLength);
@@ -318,6 +327,7 @@ namespace NorroRel.TRAMP.SIP
                     Log.WriteDebug("NorroRel.TRAMP.SIP.SIPParseRequest(): Received request without the payload (Content-Length = 0). No need to check for more data on the transport layer.");
 
                 //now we have an entire SIP request and Content-length value
+                messageEnd = payloadPosition + contentLength;
 
 
 

@@ -240,10 +240,9 @@ namespace NorroRel.TRAMP.SIP
                     AddRequestLine(SIPRequestType.BYE, header, currentToUri);
 
                     StringBuilder viaLine = new StringBuilder();
-                    // Keeps only the text between the first ':' and the next ';'. For example,
-                    // "sip:bob@host;transport=tcp" gives "bob@host", and anything after a second
-                    // ':' is dropped.
-                    viaLine.Append("Via: SIP/2.0/TCP " + currentFromUri.ToString().Split(':')[1].Split(';')[0] + ";");
+                    // Keeps host and port: the text after the scheme and any user part, up to the
+                    // first ';'. For example, "sip:bob@host:5070;transport=tcp" gives "host:5070".
+                    viaLine.Append("Via: SIP/2.0/TCP " + currentFromUri.ToString().Substring(currentFromUri.Scheme.Length + 1).Split(';')[0].Split('@').Last() + ";");
 
                     AddBranchParameter(viaLine);
                     // The new transaction receives the Via line, branch and method so the 200 that
@@ -389,7 +388,7 @@ namespace NorroRel.TRAMP.SIP
                     {
                         //Add Contact: a URI for subsequent requests
                         //Do not have the transport addition.
-                        header.Append("Contact: <" + sipPayloadState.dialog.localUri.Split(':')[1].Split(';')[0].Trim() + ">");
+                        header.Append("Contact: <" + sipPayloadState.dialog.localUri.Split(';')[0].Trim() + ">");
                         header.Append("\r\n");
                     }
                     if (!sipPayloadState.transaction.method.ToUpper().Equals(Enum.GetName(typeof(SIPRequestType), SIPRequestType.BYE)))
@@ -440,7 +439,7 @@ namespace NorroRel.TRAMP.SIP
 
                     //Add Contact: a URI for subsequent requests
                     //Do not have the transport addition.
-                    header.Append("Contact: <" + sipPayloadState.dialog.localUri.Split(':')[1].Split(';')[0].Trim() + ">");
+                    header.Append("Contact: <" + sipPayloadState.dialog.localUri.Split(';')[0].Trim() + ">");
                     header.Append("\r\n");
 
                     //Add media payload
@@ -482,7 +481,7 @@ namespace NorroRel.TRAMP.SIP
 
                     //Add Contact: a URI for subsequent requests
                     //Do not have the transport addition.
-                    header.Append("Contact: <" + sipPayloadState.dialog.localUri.Split(':')[1].Split(';')[0].Trim() + ">");
+                    header.Append("Contact: <" + sipPayloadState.dialog.localUri.Split(';')[0].Trim() + ">");
                     header.Append("\r\n");
 
                     //Add media payload
@@ -524,7 +523,7 @@ namespace NorroRel.TRAMP.SIP
 
                     //Add Contact: a URI for subsequent requests
                     //Do not have the transport addition.
-                    header.Append("Contact: <" + sipPayloadState.dialog.localUri.Split(':')[1].Split(';')[0].Trim() + ">");
+                    header.Append("Contact: <" + sipPayloadState.dialog.localUri.Split(';')[0].Trim() + ">");
                     header.Append("\r\n");
 
                     //Add media payload
@@ -822,9 +821,9 @@ namespace NorroRel.TRAMP.SIP
         private void AddViaHeader(StringBuilder sb, Uri RequestUri, bool newTransaction)
         {
             StringBuilder viaLine = new StringBuilder();
-            // Host part is taken as in the BYE Via. For example, "sip:alice@host;x=y" gives
-            // "alice@host".
-            viaLine.Append("Via: SIP/2.0/TCP " + RequestUri.ToString().Split(':')[1].Split(';')[0] + ";");
+            // Host and port are taken as in the BYE Via. For example, "sip:alice@host:5070;x=y"
+            // gives "host:5070".
+            viaLine.Append("Via: SIP/2.0/TCP " + RequestUri.ToString().Substring(RequestUri.Scheme.Length + 1).Split(';')[0].Split('@').Last() + ";");
 
             // true draws a new branch and stores it only when a transaction exists. false copies
             // the stored branch, so it needs a non-null transaction with an ID.

@@ -6,7 +6,9 @@ using System.Text;
 using System.Threading;
 
 using NorroRel.TRAMP.NegotiationProtocol;
+using NorroRel.TRAMP.RendezvousProtocol;
 using NorroRel.TRAMP.State;
+using NorroRel.TRAMP.Transport;
 using Xunit;
 
 namespace NorroRel.TRAMP.Tests
@@ -110,6 +112,45 @@ namespace NorroRel.TRAMP.Tests
             peer.Stop();
             if (sameBranch)
                 Assert.Equal(SIPPayloadState.receivedResponseType.OK, protocol.payloadState.rType);
+        }
+
+        /// <summary>
+        /// A raw peer sets up a rendezvous with the program's receiving side, then writes the ACK
+        /// and the BYE in one write.
+        /// </summary>
+        [Fact]
+        public void AckAndByeInOneWriteAreBothTaken()
+        {
+            Harness.EnterFreshFolder();
+            int port = Harness.FreePort();
+            TCPConnection tcpConn = new TCPConnection(Harness.Logger("receiver.log"));
+            RendezvousProtocolClass rendezvous = new RendezvousProtocolClass(tcpConn.Log, tcpConn);
+            Side receiver = new Side(() =>
+            {
+                tcpConn.BindAndListenSync(IPAddress.Loopback, port);
+                rendezvous.ReceiveRendezvousRequest();
+                byte[] sdp = Encoding.UTF8.GetBytes(c_body);
+                rendezvous.SendPositiveRendezvousResponse(sdp, sdp.Length);
+                rendezvous.ReceiveAckOnResponseToRendezvousRequest();
+                rendezvous.ReceiveSessionCancelationRequest();
+                rendezvous.SendResponseToSessionCancelationRequest();
+            });
+            Harness.WaitUntilListening(port);
+
+            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            {
+                Harness.Write(client.GetStream(), InviteHeader(true) + c_body);
+                string[] ok = Harness.ReadUntil(client.GetStream(), c_body).Split(new[] { "\r\n" }, StringSplitOptions.None);
+                // The Contact of a response is the responder's URI, scheme included.
+                Assert.Contains("Contact: <sip:127.0.0.1>", ok);
+                string dialog = ok.First(line => line.StartsWith("To")) + "\r\nFrom: sip:127.0.0.1;tag=1234567890\r\nCall-ID: TESTCALLID\r\n";
+                Harness.Write(client.GetStream(),
+                    "ACK sip:127.0.0.1 SIP/2.0\r\nVia: SIP/2.0/TCP 127.0.0.1;branch=z9hG4bKACK\r\n" + dialog + "CSeq: 123456 ACK\r\nContent-Length: 0\r\n\r\n"
+                    + "BYE sip:127.0.0.1 SIP/2.0\r\nVia: SIP/2.0/TCP 127.0.0.1;branch=z9hG4bKBYE\r\n" + dialog + "CSeq: 123457 BYE\r\nContent-Length: 0\r\n\r\n");
+
+                Assert.True(receiver.Finished(10));
+                Assert.StartsWith("SIP/2.0 200 OK\r\nVia: SIP/2.0/TCP 127.0.0.1;branch=z9hG4bKBYE", Harness.ReadUntil(client.GetStream(), "\r\n\r\n"));
+            }
         }
     }
 }
