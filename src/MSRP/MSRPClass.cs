@@ -88,6 +88,8 @@ namespace NorroRel.TRAMP.MSRP
 
             // Indicate that we've been aborted
             aborted = true;
+            // Wake the sending thread, which waits for the receiving thread (worker)
+            syncSessionReleaseWithReceivedReports.Set();
             // Abort the thread
             Thread.CurrentThread.Abort();
         }
@@ -114,6 +116,11 @@ namespace NorroRel.TRAMP.MSRP
             {
                 Log.WriteLog("NorroRel.TRAMP.MSRP.TransferData(): Waiting for the receiving thread (worker) to receive all reports.");
                 syncSessionReleaseWithReceivedReports.WaitOne();
+                if (aborted)
+                {
+                    Log.WriteLogWarning("NorroRel.TRAMP.MSRP.TransferData(): Receiving thread was aborted. Aborting sending (main) thread as well.");
+                    Abort();
+                }
                 Log.WriteLog("NorroRel.TRAMP.MSRP.TransferData(): Receiving thread has finished. Moving on.");
                 // This is telling the main thread to wait until the worker thread is done
             }
@@ -495,6 +502,7 @@ namespace NorroRel.TRAMP.MSRP
             {
                 Log.WriteLogInformational("NorroRel.TRAMP.MSRP.ProcessMSRPHeader(): Received 400 MSRP response.");
                 MSRPParse400Response(headerFields);
+                RewindMemoryStreamForReportRequest(currentmStream, payloadPosition);
             }
             else
             {
@@ -1221,6 +1229,7 @@ namespace NorroRel.TRAMP.MSRP
             else
             {
                 Log.WriteLogWarning("NorroRel.TRAMP.MSRP.MSRPParseREPORTRequest(): Received request does not match MSRP session on the local host. Ignoring.");
+                RewindMemoryStreamForReportRequest(currentmStream, payloadPosition);
                 return;
             }
 
@@ -1363,7 +1372,7 @@ namespace NorroRel.TRAMP.MSRP
 
             string transactionID = headerFields[0];
             string trID = transactionID.Split(' ')[1].Trim();  // N.B
-            string reason = headerFields[0].Split(' ')[3].Trim();
+            string reason = headerFields[0].Split(new[] { ' ' }, 4)[3].Trim();
             Log.WriteLogWarning("NorroRel.TRAMP.MSRP.MSRPParse400Response(): " + reason);
 
             if (msrpSession.transactionStates.ContainsValue(trID))
@@ -1609,7 +1618,7 @@ namespace NorroRel.TRAMP.MSRP
 
         private string GetRandomString(int size) // "Gets" method returns a transactionID
         {
-            var rnd = new Random((int)DateTime.Now.Ticks);
+            var rnd = new Random(Guid.NewGuid().GetHashCode());
             var sb = new StringBuilder();
 
             for (var i = 0; i < size; i++)
@@ -1623,7 +1632,7 @@ namespace NorroRel.TRAMP.MSRP
         public string GetRandomNumberString(int size)
         {
             var chars = "0123456789";
-            Random RNG = new Random((int)DateTime.Now.Ticks);
+            Random RNG = new Random(Guid.NewGuid().GetHashCode());
 
             var sb = new StringBuilder();
 
