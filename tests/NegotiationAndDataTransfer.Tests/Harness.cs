@@ -196,7 +196,8 @@ namespace NorroRel.TRAMP.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            shown.WaitOne();
+            // A window whose thread fails, for want of a display say, never shows.
+            Assert.True(shown.WaitOne(TimeSpan.FromSeconds(30)), "the window did not show");
             Form = form;
         }
 
