@@ -188,7 +188,7 @@ namespace NorroRel.TRAMP.DataTransfer
         void BindAndListenMSRP()
         {
             Thread thread = new Thread(Bind);
-	        thread.Start((object)this);
+	        thread.Start(this);
 
 	        return;
         }
@@ -202,14 +202,10 @@ namespace NorroRel.TRAMP.DataTransfer
 
         public void Bind(object state)
         {
-	        // The instance arrives as object because Thread.Start passes a single object
-	        // parameter. temp and this refer to the same instance here.
-	        DataTransferClass temp = (DataTransferClass)state;
-
-	        temp.msrp.BindAndListenMSRPSync();
+	        msrp.BindAndListenMSRPSync();
 
             // Signalling the parent function that the connection is established and data transfer can continue.
-            temp.Log.WriteDebug("NorroRel.TRAMP.DataTransfer.Bind(): Signalling the main thread so that the data transfer can begin.");
+            Log.WriteDebug("NorroRel.TRAMP.DataTransfer.Bind(): Signalling the main thread so that the data transfer can begin.");
             // Reached only after BindAndListenMSRPSync returns. That is the moment the main thread
             // treats as the peer having connected.
             syncNegotiationAndDataTransfer.Set();
@@ -326,7 +322,7 @@ namespace NorroRel.TRAMP.DataTransfer
             sdpDocument.Append("\r\n");
             // The media line gives a fixed port. The peer's address for the data transfer is taken
             // from the path attribute, not from this line.
-            sdpDocument.Append("m=message 2855 TCP/MSRP *");
+            sdpDocument.Append("m=message " + MSRP.MSRPClass.c_default_msrp_port + " TCP/MSRP *");
             sdpDocument.Append("\r\n");
             sdpDocument.Append("a=accept-types:application/octet-stream");
             sdpDocument.Append("\r\n");
