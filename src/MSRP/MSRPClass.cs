@@ -268,13 +268,11 @@ namespace NorroRel.TRAMP.MSRP
         }
         private void ReceiveAsync(object state)
         {
-            MSRPClass msrpObject = (MSRPClass)state;
-
             // This is a new stream which will be given to the transport stack
             // The transport stack will fill in this stream with data arrived over the socket
             MemoryStream rcvStreamLocal = new MemoryStream();
 
-            while (msrpObject.finalResponseReceived == false)
+            while (finalResponseReceived == false)
             {
                 ReceiveMSRPMessageSync(true, rcvStreamLocal);
             }
@@ -610,11 +608,11 @@ namespace NorroRel.TRAMP.MSRP
                 Abort();
             }
 
-            string strTransactionID2 = getToLine(headerFields);
-            string toPath = strTransactionID2.Split(' ')[1].Trim();  // N.B
+            string msrpToUri = getToLine(headerFields);
+            string toPath = msrpToUri.Split(' ')[1].Trim();  // N.B
 
-            string strTransactionID3 = getFromLine(headerFields);
-            string fromPath = strTransactionID3.Split(' ')[1].Trim();  // N.B
+            string msrpFromUri = getFromLine(headerFields);
+            string fromPath = msrpFromUri.Split(' ')[1].Trim();  // N.B
 
             Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseSENDRequest(): Received 'ToUri' is: '" + toPath + "'.");
             Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseSENDRequest(): Received 'FromUri' is: '" + fromPath + "'.");
@@ -624,10 +622,10 @@ namespace NorroRel.TRAMP.MSRP
             Uri receivedFrom = new Uri(fromPath);
 
             // Get the messageID
-            string messageID = getMessageIDLine(headerFields);
-            string trStr2 = messageID.Split(':')[1].Trim();
+            string messageIDLine = getMessageIDLine(headerFields);
+            string messageID = messageIDLine.Split(':')[1].Trim();
 
-            Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseSENDRequest(): Received 'messageID' is: '" + trStr2 + "'.");
+            Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseSENDRequest(): Received 'messageID' is: '" + messageID + "'.");
 
             string strSuccessReportLine = getSuccessReportLine(headerFields);
             string strSuccessReport = strSuccessReportLine.Split(':')[1].Trim();
@@ -641,8 +639,8 @@ namespace NorroRel.TRAMP.MSRP
             // Record the MessageID if we don't already have one
             if (msrpSession.messageID == string.Empty)
             {
-                Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseSENDRequest(): This is the first received SEND request. Storing messageID '" + trStr2 + "'.");
-                msrpSession.messageID = trStr2;
+                Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseSENDRequest(): This is the first received SEND request. Storing messageID '" + messageID + "'.");
+                msrpSession.messageID = messageID;
             }
 
             int chunkSize = rEnd - rStart;
@@ -651,7 +649,7 @@ namespace NorroRel.TRAMP.MSRP
             // Position the stream to the tail of the current stream
             currentmStream.Position = currentmStream.Length;
 
-            if (msrpSession.localUri.Equals(receivedTo) && msrpSession.remoteUri.Equals(receivedFrom) && msrpSession.messageID.Equals(trStr2))
+            if (msrpSession.localUri.Equals(receivedTo) && msrpSession.remoteUri.Equals(receivedFrom) && msrpSession.messageID.Equals(messageID))
             {
                 Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseSENDRequest(): Received request matches the MSRP session on the local host.");
             }
@@ -1217,12 +1215,12 @@ namespace NorroRel.TRAMP.MSRP
             Uri receivedTo = new Uri(toPath);
             Uri receivedFrom = new Uri(fromPath);
 
-            string messageID = getMessageIDLine(headerFields);
-            string trStr2 = messageID.Split(':')[1].Trim();
+            string messageIDLine = getMessageIDLine(headerFields);
+            string messageID = messageIDLine.Split(':')[1].Trim();
 
-            Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseREPORTRequest(): Received 'messageID' is: '" + trStr2 + "'.");
+            Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseREPORTRequest(): Received 'messageID' is: '" + messageID + "'.");
 
-            if (msrpSession.localUri.Equals(receivedTo) && msrpSession.remoteUri.Equals(receivedFrom) && msrpSession.messageID.Equals(trStr2))
+            if (msrpSession.localUri.Equals(receivedTo) && msrpSession.remoteUri.Equals(receivedFrom) && msrpSession.messageID.Equals(messageID))
             {
                 Log.WriteDebug("NorroRel.TRAMP.MSRP.MSRPParseREPORTRequest(): Received request matches the MSRP session on the local host.");
             }
@@ -1370,8 +1368,8 @@ namespace NorroRel.TRAMP.MSRP
         {
             Log.WriteLogWarning("NorroRel.TRAMP.MSRP.MSRPParse400Response(): Received 400 error response. Aborting both sending and receiving loops.");
 
-            string transactionID = headerFields[0];
-            string trID = transactionID.Split(' ')[1].Trim();  // N.B
+            string responseLine = headerFields[0];
+            string trID = responseLine.Split(' ')[1].Trim();  // N.B
             string reason = headerFields[0].Split(new[] { ' ' }, 4)[3].Trim();
             Log.WriteLogWarning("NorroRel.TRAMP.MSRP.MSRPParse400Response(): " + reason);
 
@@ -1388,8 +1386,8 @@ namespace NorroRel.TRAMP.MSRP
             string msrpToUri = getToLine(headerFields);
             string toPath = msrpToUri.Split(' ')[1].Trim();  // N.B
 
-            string msrpFrompUri = getFromLine(headerFields);
-            string fromPath = msrpFrompUri.Split(' ')[1].Trim();  // N.B
+            string msrpFromUri = getFromLine(headerFields);
+            string fromPath = msrpFromUri.Split(' ')[1].Trim();  // N.B
 
             Log.WriteLogWarning("NorroRel.TRAMP.MSRP.MSRPParse400Response(): Received 'ToUri' is: '" + toPath + "'.");
             Log.WriteLogWarning("NorroRel.TRAMP.MSRP.MSRPParse400Response(): Received 'FromUri' is: '" + fromPath + "'.");
@@ -1471,7 +1469,7 @@ namespace NorroRel.TRAMP.MSRP
 
         private bool HasMoreData(MemoryStream mStream)
         {
-            return ((int)(mStream.Length - mStream.Position) > 0);       
+            return ((mStream.Length - mStream.Position) > 0);       
         }
 
         private void ResetData(MemoryStream mStream, ref int postition)
@@ -1647,19 +1645,19 @@ namespace NorroRel.TRAMP.MSRP
 
         private string getLine(string[] headerFields, string Line)
         {
-            string fromPathLine = "";
-            bool foudPathLine = false;
+            string retLine = "";
+            bool foundLine = false;
             foreach (string str in headerFields)
             {
                 if (str.StartsWith(Line))
                 {
                     Log.WriteLog("NorroRel.TRAMP.MSRP.getLine(): Found header field '" + str + "' in message header.");
-                    foudPathLine = true;
-                    fromPathLine = str;
+                    foundLine = true;
+                    retLine = str;
                 }
             }
 
-            if (!foudPathLine)
+            if (!foundLine)
             {
                 Log.WriteLogWarning("NorroRel.TRAMP.MSRP.getLine(): Unable to find '" + Line + "' header field. Aborting.");
                 Abort();
@@ -1668,7 +1666,7 @@ namespace NorroRel.TRAMP.MSRP
             }
             else
             {
-                return fromPathLine;
+                return retLine;
 
             }
         }
