@@ -158,7 +158,7 @@ namespace NorroRel.TRAMP.SIP
         /// <returns></returns>
         bool HasMoreData(MemoryStream mStream)
         {
-            return ((int)(mStream.Length - mStream.Position) > 0);
+            return ((mStream.Length - mStream.Position) > 0);
         }
         /// <summary>
         /// Resets the parser state and steps the stream back by one byte, used in SIPPreParser()
@@ -190,8 +190,8 @@ namespace NorroRel.TRAMP.SIP
 
             Log.WriteDebug("NorroRel.TRAMP.SIP.SIPParse(): Read '" + result + "' B from memory stream and into the StringBuilder.");
             sb.Append(new UTF8Encoding().GetString(bytesRead));
-            string payload = sb.ToString();
-            string[] headerFields = payload.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+            string header = sb.ToString();
+            string[] headerFields = header.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             currentmStream.Position = originalPosition;
 
             if (headerFields[0].StartsWith("SIP"))
@@ -653,12 +653,12 @@ namespace NorroRel.TRAMP.SIP
             string toLine = getToLine(headerFields);
             string cSeqLine = getCSeqLine(headerFields);
             string contactLine = getContactLine(headerFields);
-            string callID = getCallIDLine(headerFields);
+            string callIDLine = getCallIDLine(headerFields);
 
 
 
 
-            sipPayloadState.dialog.callID = callID.Split(':')[1].Trim();
+            sipPayloadState.dialog.callID = callIDLine.Split(':')[1].Trim();
             Log.WriteDebug("NorroRel.TRAMP.SIP.SIPParseRequestInvite(): Call-ID: '" + sipPayloadState.dialog.callID + "'.");
             sipPayloadState.dialog.remoteTag = fromLine.Split(';')[1].Split('=')[1];
             Log.WriteDebug("NorroRel.TRAMP.SIP.SIPParseRequestInvite(): Remote-Tag: '" + sipPayloadState.dialog.remoteTag + "'.");
@@ -718,17 +718,17 @@ namespace NorroRel.TRAMP.SIP
         private string getLine(string[] headerFields, string Line)
         {
             string retLine = "";
-            bool foundViaHeader = false;
+            bool foundLine = false;
 
 
             foreach (string line in headerFields)
                 if (line.StartsWith(Line))
                 {
                     Log.WriteLog("NorroRel.TRAMP.SIP.getLine(): Found header field '" + line + "' in message header.");
-                    foundViaHeader = true;
+                    foundLine = true;
                     retLine = line;
                 }
-            if (!foundViaHeader)
+            if (!foundLine)
             {
                 Log.WriteLogWarning("NorroRel.TRAMP.SIP.getLine(): Unable to find '" + Line + "' header field. Aborting.");
                 Abort();
@@ -751,7 +751,7 @@ namespace NorroRel.TRAMP.SIP
             string fromLine = getFromLine(headerFields);
             string toLine = getToLine(headerFields);
             string cSeqLine = getCSeqLine(headerFields);
-            string callID = getCallIDLine(headerFields);
+            string callIDLine = getCallIDLine(headerFields);
 
             sipPayloadState.transaction.method = cSeqLine.Split(':')[1].Trim().Split(' ')[1];
             sipPayloadState.content = null;

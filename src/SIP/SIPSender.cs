@@ -932,7 +932,7 @@ namespace NorroRel.TRAMP.SIP
         private string GetRandomNumberString(int size)
         {
             //Generate a random numeric string.
-            String AlphaNumericString = "0123456789";
+            String NumericString = "0123456789";
             StringBuilder builder = new StringBuilder();
             char randomKey;
             // A new provider is created per call and disposed at the end.
@@ -940,7 +940,7 @@ namespace NorroRel.TRAMP.SIP
             {
                 for (int i = 0; i < size; i++)
                 {
-                    randomKey = AlphaNumericString[GetRandomIndex(rng, AlphaNumericString.Length)];
+                    randomKey = NumericString[GetRandomIndex(rng, NumericString.Length)];
                     builder.Append(randomKey);
                 }
             }
