@@ -72,7 +72,7 @@ namespace NorroRel.TRAMP.Negotiation
         // Temporary local folder where the applications are stored.
         private string[] local_applications_file_path = new[]
         {
-            @"c:\temp\application_resource_needs.xml"
+            c_application_resource_file_path
         };
 
         /// <summary>
@@ -157,8 +157,7 @@ namespace NorroRel.TRAMP.Negotiation
                 ReceiveAckOnResponseToNegotiationRequest();
 
                 // Returns true whenever the received direction was anything but push.
-                Boolean pushMigration = (migrationType == MigrationType.PUSH) ? false : true;
-                return pushMigration;
+                return (migrationType == MigrationType.PUSH) ? false : true;
             }
             else
             {
@@ -203,8 +202,7 @@ namespace NorroRel.TRAMP.Negotiation
                     Log.WriteToLog = false;
                 }
 
-                Boolean pushMigration = (migrationType == MigrationType.PUSH) ? true : false;
-                return pushMigration;
+                return (migrationType == MigrationType.PUSH) ? true : false;
             }
         }
 
@@ -304,10 +302,10 @@ namespace NorroRel.TRAMP.Negotiation
                     }
                 }
             }
-            catch (System.Xml.Schema.XmlSchemaValidationException validateResourceVaraiblePresentationSystemInstanceFromFile)
+            catch (System.Xml.Schema.XmlSchemaValidationException validationException)
             {
                 Log.WriteLogWarning("NorroRel.TRAMP.Negotiation.ValidateResourceVaraiblePresentationSystemInstanceFromFile(): An error occured while validating resource variable instance file.");
-                Log.WriteLogWarning("NorroRel.TRAMP.Negotiation.ValidateResourceVaraiblePresentationSystemInstanceFromFile(): " + validateResourceVaraiblePresentationSystemInstanceFromFile.ToString());
+                Log.WriteLogWarning("NorroRel.TRAMP.Negotiation.ValidateResourceVaraiblePresentationSystemInstanceFromFile(): " + validationException.ToString());
                 Abort();
             }
             catch (Exception exc)
@@ -348,10 +346,10 @@ namespace NorroRel.TRAMP.Negotiation
                     }
                 }
             }
-            catch (System.Xml.Schema.XmlSchemaValidationException validateResourceVaraiblePresentationSystemInstanceFromFile)
+            catch (System.Xml.Schema.XmlSchemaValidationException validationException)
             {
                 Log.WriteLogWarning("NorroRel.TRAMP.Negotiation.ValidateResourceVaraiblePresentationSystemInstanceFromStream(): An error occured while validating resource variable instance file.");
-                Log.WriteLogWarning("NorroRel.TRAMP.Negotiation.ValidateResourceVaraiblePresentationSystemInstanceFromStream(): " + validateResourceVaraiblePresentationSystemInstanceFromFile.ToString());
+                Log.WriteLogWarning("NorroRel.TRAMP.Negotiation.ValidateResourceVaraiblePresentationSystemInstanceFromStream(): " + validationException.ToString());
                 return false;
             }
             catch (Exception exc)
@@ -1175,8 +1173,7 @@ namespace NorroRel.TRAMP.Negotiation
 
             // Both failure paths call Abort, which does not return, so this value only satisfies
             // the compiler.
-            byte[] ret = new byte[1];
-            return ret;
+            return new byte[1];
         }
     }
 }
