@@ -16,7 +16,7 @@ namespace NorroRel.TRAMP.SIP
         private string remoteUri_;
         private string remoteTarget_;
         /// <summary>
-        /// Defaults to false; nothing shown here sets it.
+        /// Defaults to false; nothing sets it.
         /// </summary>
         public bool secure = false;
 
