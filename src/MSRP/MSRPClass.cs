@@ -1370,7 +1370,7 @@ namespace NorroRel.TRAMP.MSRP
 
             string responseLine = headerFields[0];
             string trID = responseLine.Split(' ')[1].Trim();  // N.B
-            string reason = headerFields[0].Split(new[] { ' ' }, 4)[3].Trim();
+            string reason = responseLine.Split(new[] { ' ' }, 4)[3].Trim();
             Log.WriteLogWarning("NorroRel.TRAMP.MSRP.MSRPParse400Response(): " + reason);
 
             if (msrpSession.transactionStates.ContainsValue(trID))
